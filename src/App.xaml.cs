@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace renveren;
+
+public partial class App : Application
+{
+}
