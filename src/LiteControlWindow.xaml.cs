@@ -43,7 +43,7 @@ public partial class LiteControlWindow : Window
     private bool _loading;
 
     // 앱 자체 업데이트 설정
-    private const string UPDATE_API_BASE_URL = "https://api.overlay-updates.example";
+    private static readonly string UPDATE_API_BASE_URL = Environment.GetEnvironmentVariable("BRALEVEX_UPDATE_API_BASE_URL") ?? "https://api.overlay-updates.example";
     /// <summary>
     /// Sent as the channel query parameter together with the running assembly version.
     /// </summary>

@@ -91,7 +91,7 @@ public event PropertyChangedEventHandler PropertyChanged;
         private bool _hasServerTimeOffset;
         private double _overlayScale = 1.0;
         private string _routeText = "";
-        private const string ApiBaseUrl = "https://api.share-service.example";
+        private static readonly string ApiBaseUrl = Environment.GetEnvironmentVariable("BRALEVEX_SHARE_API_BASE_URL") ?? "https://api.share-service.example";
         private const string NoBossWithinOneHourText = "1시간 이내 출현 예정 없음";
 
         /// <summary>
