@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using renveren;
 using Xunit;
 
 namespace renveren.Tests;
