@@ -23,9 +23,9 @@ app.MapGet("/api/fieldboss-share/{code}", (string code) =>
         : Results.NotFound();
 });
 
-app.MapGet("/api/app/check", (HttpRequest request, string? current, string? channel) =>
+app.MapGet("/api/app/check", (HttpRequest request, string? current, string channel) =>
 {
-    var channelDir = Path.Combine(dataDir, "updates", channel ?? "");
+    var channelDir = Path.Combine(dataDir, "updates", channel);
 
     var latest = (Directory.Exists(channelDir) ? Directory.GetFiles(channelDir, "*.zip") : [])
         .Select(file => (file, version: Version.TryParse(Path.GetFileNameWithoutExtension(file), out var v) ? v : null))
@@ -41,7 +41,7 @@ app.MapGet("/api/app/check", (HttpRequest request, string? current, string? chan
         updateRequired = latest.version > (Version.TryParse(current, out var v) ? v : null),
         mandatory,
         latestVersion = latest.version.ToString(),
-        downloadUrl = $"{request.Scheme}://{request.Host}/updates/{Uri.EscapeDataString(channel!)}/{Path.GetFileName(latest.file)}",
+        downloadUrl = $"{request.Scheme}://{request.Host}/updates/{Uri.EscapeDataString(channel)}/{Path.GetFileName(latest.file)}",
         sha256 = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(latest.file))).ToLowerInvariant()
     });
 });
