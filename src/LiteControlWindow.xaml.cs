@@ -431,6 +431,7 @@ public partial class LiteControlWindow : Window
         // for this process, moves the old executable to .bak, copies the new one and checks that
         // the sizes match, then starts it. It tries up to 30 times, one second apart, restores the
         // backup if the target is missing, and starts whatever target exists if every try fails.
+        // Once the old executable is in .bak, later tries keep it there and only copy again.
         // Doubled braces are C# escapes for literal braces.
         var script =
             $@"
@@ -491,14 +492,19 @@ if (-not (Test-Path -LiteralPath $stageExe)) {{
 $newSize = (Get-Item -LiteralPath $stageExe).Length
 Write-UpdateLog ('newSize=' + $newSize)
 
+$backedUp = $false
+
 for ($i = 1; $i -le 30; $i++) {{
     try {{
         Write-UpdateLog ('replace try ' + $i)
 
-        Remove-Item -LiteralPath $backup -Force -ErrorAction SilentlyContinue
+        if (-not $backedUp) {{
+            Remove-Item -LiteralPath $backup -Force -ErrorAction SilentlyContinue
+        }}
 
-        if (Test-Path -LiteralPath $target) {{
+        if ((-not $backedUp) -and (Test-Path -LiteralPath $target)) {{
             Move-Item -LiteralPath $target -Destination $backup -Force
+            $backedUp = $true
             Write-UpdateLog 'target moved to backup'
         }}
 

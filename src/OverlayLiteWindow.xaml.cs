@@ -313,6 +313,12 @@ public event PropertyChangedEventHandler PropertyChanged;
                         json,
                         new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
 
+                    // A switch to file mode while this request ran keeps the file rows.
+                    if (!_useServerShare)
+                    {
+                        return;
+                    }
+
                     ApplyShareData(data);
                 }
             }
@@ -335,6 +341,7 @@ public event PropertyChangedEventHandler PropertyChanged;
                 return;
             }
 
+            HashSet<string> usedKeys = new HashSet<string>();
             List<OverlayLiteBossItem> source = data.Bosses
                 .Where(x => x != null)
                 .Select(x =>
@@ -342,11 +349,19 @@ public event PropertyChangedEventHandler PropertyChanged;
                     // ShortName is the display text and falls back to Name. Key prefers Name and
                     // falls back to the short name. For example, a boss with an empty Name and
                     // ShortName "X" gets both Key and Name set to "X". ApplyRows matches rows
-                    // across reloads by Key.
+                    // across reloads by Key, so a repeated key gets a counter in entry order:
+                    // two entries named "X" get the keys "X" and "X#2".
                     string shortName = string.IsNullOrWhiteSpace(x.ShortName) ? x.Name : x.ShortName;
+                    string baseKey = (string.IsNullOrWhiteSpace(x.Name) ? shortName : x.Name) ?? "";
+                    string key = baseKey;
+                    for (int n = 2; !usedKeys.Add(key); n++)
+                    {
+                        key = baseKey + "#" + n;
+                    }
+
                     return new OverlayLiteBossItem
                     {
-                        Key = string.IsNullOrWhiteSpace(x.Name) ? shortName : x.Name,
+                        Key = key,
                         Name = shortName,
                         SpawnAt = x.SpawnAt
                     };
