@@ -76,7 +76,7 @@ public partial class LiteControlWindow : Window
     /// Any failure, including one during the download, is swallowed and the app keeps running on
     /// the current version.
     /// </summary>
-    private async System.Threading.Tasks.Task CheckForUpdateOnStartupAsync()
+    private async Task CheckForUpdateOnStartupAsync()
     {
         if (_updateChecking)
             return;
@@ -205,7 +205,7 @@ public partial class LiteControlWindow : Window
     /// shuts the app down. Every early return leaves the current version in place, and thrown
     /// exceptions reach the caller's catch.
     /// </summary>
-    private async System.Threading.Tasks.Task DownloadAndApplyUpdateAsync(
+    private async Task DownloadAndApplyUpdateAsync(
         AppCheckResponse data)
     {
         var url =
