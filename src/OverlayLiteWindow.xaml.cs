@@ -40,12 +40,12 @@ namespace renveren
         [DllImport("user32.dll")]
         private static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
 
-/// <summary>
-/// Bound to RouteTextBlock. It holds either the names of the rows shown, joined by " &gt; " and
-/// wrapped by FormatRouteText, or the NoBossWithinOneHourText notice.
-/// </summary>
-public string RouteText
-{
+        /// <summary>
+        /// Bound to RouteTextBlock. It holds either the names of the rows shown, joined by " &gt; " and
+        /// wrapped by FormatRouteText, or the NoBossWithinOneHourText notice.
+        /// </summary>
+        public string RouteText
+        {
             get { return _routeText; }
             set
             {
@@ -57,12 +57,12 @@ public string RouteText
                 OnChanged("RouteText");
             }
         }
-public double OverlayScaleValue
-{
+        public double OverlayScaleValue
+        {
             get { return _overlayScale; }
         }
- 
-public event PropertyChangedEventHandler PropertyChanged;
+
+        public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
         /// Bound to the ItemsControl. It is only ever changed in place (Remove, Move, Insert), so
@@ -712,10 +712,10 @@ public event PropertyChangedEventHandler PropertyChanged;
         private DateTime _spawnAt;
         private string _remainText = "";
         private string _lineText = "";
-public event PropertyChangedEventHandler PropertyChanged;
+        public event PropertyChangedEventHandler PropertyChanged;
 
-public string Key
-{
+        public string Key
+        {
             get { return _key; }
             set
             {
@@ -724,8 +724,8 @@ public string Key
             }
         }
 
-public string Name
-{
+        public string Name
+        {
             get { return _name; }
             set
             {
@@ -734,8 +734,8 @@ public string Name
             }
         }
 
-public DateTime SpawnAt
-{
+        public DateTime SpawnAt
+        {
             get { return _spawnAt; }
             set
             {
@@ -744,8 +744,8 @@ public DateTime SpawnAt
             }
         }
 
-public string RemainText
-{
+        public string RemainText
+        {
             get { return _remainText; }
             set
             {
@@ -754,8 +754,8 @@ public string RemainText
             }
         }
 
-public string LineText
-{
+        public string LineText
+        {
             get { return _lineText; }
             set
             {
@@ -764,7 +764,7 @@ public string LineText
             }
         }
 
-private void OnChanged(string name)
+        private void OnChanged(string name)
         {
             if (PropertyChanged != null)
             {
