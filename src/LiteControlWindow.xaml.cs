@@ -500,12 +500,12 @@ for ($i = 1; $i -le 30; $i++) {{
 
         if (-not $backedUp) {{
             Remove-Item -LiteralPath $backup -Force -ErrorAction SilentlyContinue
-        }}
 
-        if ((-not $backedUp) -and (Test-Path -LiteralPath $target)) {{
-            Move-Item -LiteralPath $target -Destination $backup -Force
-            $backedUp = $true
-            Write-UpdateLog 'target moved to backup'
+            if (Test-Path -LiteralPath $target) {{
+                Move-Item -LiteralPath $target -Destination $backup -Force
+                $backedUp = $true
+                Write-UpdateLog 'target moved to backup'
+            }}
         }}
 
         Copy-Item -LiteralPath $stageExe -Destination $target -Force
